@@ -9,7 +9,6 @@ namespace DateChanger
 {
     public partial class MainForm : Form
     {
-        private RichTextBox _logBox;
         private int ProcessLoadedDocument(dynamic doc, string path, List<(string, string)> rules)
         {
             string name = Path.GetFileName(path);

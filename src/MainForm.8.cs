@@ -35,7 +35,7 @@ namespace DateChanger
             // 2) 새로 띄우기 — 실행 시점의 ZWCAD PID 스냅샷을 떠서 새로 뜬 PID 식별
             try
             {
-                // The snapshot has to be taken before CreateInstance; any ZwCAD process missing
+                // The snapshot has to be taken before CreateObject; any ZwCAD process missing
                 // from it afterwards is taken to be the instance started here, and its PID is the
                 // target of the forced kill later on.
                 var before = new HashSet<int>();
@@ -46,10 +46,7 @@ namespace DateChanger
                 }
                 catch { }
 
-                Type t = Type.GetTypeFromProgID("ZwCAD.Application");
-                if (t == null) return null;
-
-                dynamic app = Activator.CreateInstance(t);
+                dynamic app = Microsoft.VisualBasic.Interaction.CreateObject("ZwCAD.Application");
                 // The flag is set as soon as the object exists, so later cleanup quits this
                 // instance even when no PID was found or initialization never finished.
                 _autoLaunchedZwcad = true;
@@ -245,135 +242,6 @@ namespace DateChanger
             int m = (int)(s / 60);
             int sec = (int)(s - m * 60);
             return $"{m}분 {sec}초";
-        }
-
-        private async void OnFindClick(object sender, EventArgs e)
-        {
-            // ── 스테이지 1: 사전 점검 ──
-            int driveIx = cbDrive.SelectedIndex;
-            int folderIx = cbFolder.SelectedIndex;
-            if (driveIx < 0 || folderIx < 0)
-            {
-                MessageBox.Show("드라이브와 폴더를 선택하세요.", "알림",
-                    MessageBoxButtons.OK, MessageBoxIcon.Information);
-                return;
-            }
-            string drive = drives[driveIx];
-            string folder = driveFolders[driveIx][folderIx];
-
-            var rules = new List<(string oldVal, string newVal)>();
-            for (int i = 0; i < grid.Rows.Count; i++)
-            {
-                if (grid.Rows[i].IsNewRow) continue;
-                var dvRow = (DataRowView)grid.Rows[i].DataBoundItem;
-
-                string oldVal = (string)dvRow["변경전"];
-                string newVal = (string)dvRow["변경후"];
-                // Any incomplete row aborts the whole run before any state is reset, so earlier
-                // results stay on screen.
-                if (string.IsNullOrWhiteSpace(oldVal) || string.IsNullOrWhiteSpace(newVal))
-                {
-                    MessageBox.Show($"{i + 1}번째 행의 변경전/변경후 를 모두 입력해주세요.",
-                        "입력 오류", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    return;
-                }
-                rules.Add((oldVal, newVal));
-            }
-
-            if (rules.Count == 0)
-            {
-                MessageBox.Show("선택된 변경 규칙이 없습니다.\n '선택' 분류의 열을 확인해주세요.",
-                    "알림", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                return;
-            }
-
-            // 새 결과/이력 시작. 이전 작업 내역이 남지 않도록 초기화.
-            ResetAllResultState();
-
-            var root = Path.Combine(drive, folder);
-            if (!Directory.Exists(root))
-            {
-                MessageBox.Show($"선택한 폴더를 찾을 수 없습니다:\n{root}",
-                    "폴더 없음", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                return;
-            }
-
-            var swTotal = Stopwatch.StartNew();
-            btnSearch.Enabled = false;
-            btnFind.Enabled   = false;
-
-            // ── Phase A: 활성 도면 점검 ──
-            var matches = new List<MatchInfo>();
-            var skipped = new List<string>();
-
-            SetProgress(0, 0, "활성 도면 점검 중...");
-            var phaseA = await Task.Run(() => RunPhaseA(rules, matches));
-
-            // ── Phase B: 폴더 재귀 스캔 ──
-            EnsureExcelReady();
-            var excelAvailable = (ExcelType != null);
-
-            if (excelAvailable)
-            {
-                SetProgress(0, 0, "폴더 스캔 중...");
-                int phaseBDone = 0;
-                // Phase B is given the active documents already handled in Phase A so that the
-                // same drawing is not scanned twice.
-                await Task.Run(() => RunPhaseB(root, phaseA.UsedActiveFullNames, rules, matches, skipped,
-                    ref phaseBDone));
-            }
-            else
-            {
-                skipped.Add("Excel 이 설치되어 있지 않습니다 — .XLS / .XLSX 는 건너뜁니다");
-            }
-
-            // ── 스테이지 3: 결과 정렬 및 테이블 바인딩 ──
-            SetProgress(0, 0, "결과 정리 중...");
-            // Sorts by file name, ignoring case, then by block name using ordinal comparison, so
-            // that hits from one file stay together.
-            matches.Sort((a, b) =>
-            {
-                int c = string.Compare(a.FileName, b.FileName, StringComparison.OrdinalIgnoreCase);
-                return c != 0 ? c : string.Compare(a.BlockName, b.BlockName, StringComparison.Ordinal);
-            });
-            resultTable.Rows.Clear();
-            foreach (var m in matches)
-                resultTable.Rows.Add(
-                    false, m.CurrentText, m.ProposedText,
-                    m.EntityType, m.BlockName, m.FileName,
-                    m.FilePath, m.Handle);
-
-            history.Clear();
-            btnDerdSearch.Enabled = true;
-            btnQtySearch.Enabled = true;
-
-            // ── TOWN/NO 통합 집계 ──
-            try
-            {
-                // The activity key uses each rule's new value and falls back to the old value when
-                // the new one is empty. Entries are joined with ";".
-                string summAct = string.Join(";", rules.Select(r => r.newVal.Length > 0 ? r.newVal : r.oldVal));
-                var sw = Stopwatch.StartNew();
-                SetProgress(0, 0, "TOWN/NO 카운트 집계 중...");
-                var sumResult = await Task.Run(() => RunCollectSummary(root, rules, summAct));
-                Log($"[{COLLECT_SUMMARY_LABEL}] 완료: Phase A {sw.Elapsed.TotalSeconds:0.0}초, activity='{summAct}', "
-                    + $"Phase A 행={sumResult.PhaseARows.Count}, Phase B 파일={sumResult.PhaseBRows.Count}");
-                DrawCollectSummary(sumResult);
-                sw.Stop();
-                double elapsed = sw.Elapsed.TotalSeconds;
-                Log($"[{COLLECT_SUMMARY_LABEL}] 총 소요: {elapsed:0.0}초");
-            }
-            catch (Exception exCS)
-            {
-                Log($"[{COLLECT_SUMMARY_LABEL}] 예외: {exCS.GetType().Name}: {exCS.Message}");
-            }
-
-            swTotal.Stop();
-            double total = swTotal.Elapsed.TotalSeconds;
-            SetProgress(matches.Count >= 0 ? matches.Count : 0, matches.Count,
-                $"검색 완료 — {matches.Count}건 (총 {FormatSec(total)})");
-
-            ShowFindSummary(drive, folder, matches, skipped, rules, phaseA.LogicalTotal, total);
         }
 
         // ── ACadSharp 도면의 모든 블록/속성 텍스트에서 규칙 매치 수집 ──

@@ -119,7 +119,7 @@ namespace DateChanger
             };
 
             var findBtn = new Button { Text = "찾기", Left = 695, Top = 8, Width = 80, Height = 35, BackColor = Color.LightBlue };
-            findBtn.Click += OnFindClick;
+            findBtn.Click += (s, ev) => FindAndApply();
 
             _changeBtn = new Button { Text = "텍스트 바꾸기", Left = 778, Top = 8, Width = 110, Height = 35, Font = new Font(Font, FontStyle.Bold), BackColor = Color.LightYellow };
             _changeBtn.Click += OnChangeClick;

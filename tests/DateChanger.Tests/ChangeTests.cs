@@ -1,0 +1,73 @@
+using System.IO;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Microsoft.VisualBasic;
+using Xunit;
+
+namespace DateChanger.Tests
+{
+    public class ChangeTests
+    {
+        [Fact]
+        public void Change_applies_the_rules_in_order_to_every_kind_in_closed_drawings()
+        {
+            string dir = Ui.Samples("PLAN_A-101.dwg", "ELEV_B-201.dwg", "NOTE_C-301.dwg");
+            Ui.Run(dir, async form =>
+            {
+                Ui.SetRules(form, ("REV.A", "REV.B"), ("REV.B", "REV.C"), ("HD22", "HD25"), ("SM355", "SM275"));
+                Ui.Get<CheckBox>(form, "_chkIgnoreCase").Checked = false;
+                Ui.Click(form, "전체 선택");
+                Ui.Click(form, "텍스트 바꾸기");
+                await Ui.JobDone(form);
+
+                string log = Ui.LogText(form);
+                Assert.Contains("✓ PLAN_A-101.dwg : 8개 변경", log);
+                Assert.Contains("✓ ELEV_B-201.dwg : 7개 변경", log);
+                Assert.Contains("· NOTE_C-301.dwg : 변경 없음", log);
+                Assert.Contains("성공: 3개 / 실패: 0개 / 스킵: 0개", log);
+                Assert.Contains("총 변경: 15개 텍스트", log);
+            });
+
+            foreach (string name in new[] { "PLAN_A-101.dwg", "ELEV_B-201.dwg" })
+            {
+                string original = File.ReadAllText(Ui.Sample(name));
+                // Ignore case is off: "sm355 용접" stays.
+                Assert.Equal(original.Replace("REV.A", "REV.C").Replace("HD22", "HD25").Replace("SM355", "SM275"),
+                             File.ReadAllText(Path.Combine(dir, name)));
+                Assert.Equal(File.ReadAllBytes(Ui.Sample(name)), File.ReadAllBytes(Path.Combine(dir, name + ".bak")));
+            }
+            Assert.Equal(File.ReadAllBytes(Ui.Sample("NOTE_C-301.dwg")), File.ReadAllBytes(Path.Combine(dir, "NOTE_C-301.dwg")));
+            Assert.False(File.Exists(Path.Combine(dir, "NOTE_C-301.dwg.bak")));
+            string runLog = File.ReadAllText(Path.Combine(dir, "_DwgTextReplacer_log.txt"));
+            Assert.Contains("=== 처리 시작 ===", runLog);
+            Assert.Contains("총 변경: 15개 텍스트", runLog);
+        }
+
+        [Fact]
+        public void Change_saves_a_drawing_open_in_the_CAD_program_in_place()
+        {
+            string dir = Ui.Samples("ELEV_B-201.dwg");
+            string elev = Path.Combine(dir, "ELEV_B-201.dwg");
+            dynamic cad = Interaction.CreateObject("ZwCAD.Application");
+            dynamic doc = cad.Documents.Open(elev);
+            foreach (dynamic block in doc.Blocks)
+                foreach (dynamic ent in block)
+                    if (ent.Handle == "3A") ent.TextString = "강재 SM355 (수정)";
+            Ui.Run(dir, async form =>
+            {
+                Ui.Get<TextBox>(form, "_oldDate").Text = "SM355";
+                Ui.Get<TextBox>(form, "_newDate").Text = "SM400";
+                Ui.SelectFiles(form, "ELEV_B-201.dwg");
+                Ui.Click(form, "텍스트 바꾸기");
+                await Ui.JobDone(form);
+                Assert.Contains("✓ ELEV_B-201.dwg : 3개 변경", Ui.LogText(form));
+            });
+
+            string original = File.ReadAllText(Ui.Sample("ELEV_B-201.dwg"));
+            Assert.Equal(original.Replace("강재 SM355", "강재 SM400 (수정)").Replace("sm355", "SM400").Replace("SM355", "SM400"),
+                         File.ReadAllText(elev));
+            Assert.Equal(original, File.ReadAllText(elev + ".bak"));
+            Assert.Equal(0, (int)cad.Documents.Count);
+        }
+    }
+}
