@@ -1,7 +1,6 @@
 using System.IO;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Microsoft.VisualBasic;
 using Xunit;
 
 namespace DateChanger.Tests
@@ -48,11 +47,7 @@ namespace DateChanger.Tests
         {
             string dir = Ui.Samples("ELEV_B-201.dwg");
             string elev = Path.Combine(dir, "ELEV_B-201.dwg");
-            dynamic cad = Interaction.CreateObject("ZwCAD.Application");
-            dynamic doc = cad.Documents.Open(elev);
-            foreach (dynamic block in doc.Blocks)
-                foreach (dynamic ent in block)
-                    if (ent.Handle == "3A") ent.TextString = "강재 SM355 (수정)";
+            dynamic cad = Ui.OpenInCad(elev, "3A", "강재 SM355 (수정)");
             Ui.Run(dir, async form =>
             {
                 Ui.Get<TextBox>(form, "_oldDate").Text = "SM355";

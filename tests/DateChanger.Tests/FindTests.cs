@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Microsoft.VisualBasic;
 using Xunit;
 
 namespace DateChanger.Tests
@@ -13,32 +12,39 @@ namespace DateChanger.Tests
     {
         static (string, string, string, string) Key(MatchInfo m) => (m.FileName, m.Handle, m.EntityType, m.BlockName);
 
-        /// <summary>Answers the match selector: keeps the matches whose handles are given, then OK.</summary>
-        static Action<Form> Pick(List<MatchInfo> found, params string[] handles) => dlg =>
+        /// <summary>Runs [찾기] on every drawing of dir; in the match selector keeps the matches
+        /// with the given handles, then OK. Gives all matches found and the log.</summary>
+        static (List<MatchInfo>, string) FindAndPick(string dir, (string, string)[] rules, params string[] handles)
         {
-            found.AddRange(((MatchSelectorDialog)dlg).Matches);
-            var grid = Ui.Get<DataGridView>(dlg, "_grid");
-            grid.ClearSelection();
-            foreach (DataGridViewRow row in grid.Rows)
-                row.Selected = handles.Contains(((MatchInfo)row.Tag).Handle);
-            Ui.Click(dlg, "선택된 매치만 변경");
-        };
+            var found = new List<MatchInfo>();
+            string log = null;
+            Ui.Run(dir, async form =>
+            {
+                Ui.SetRules(form, rules);
+                Ui.Answer = dlg =>
+                {
+                    found.AddRange(((MatchSelectorDialog)dlg).Matches);
+                    var grid = Ui.Get<DataGridView>(dlg, "_grid");
+                    grid.ClearSelection();
+                    foreach (DataGridViewRow row in grid.Rows)
+                        row.Selected = handles.Contains(((MatchInfo)row.Tag).Handle);
+                    Ui.Click(dlg, "선택된 매치만 변경");
+                };
+                Ui.Click(form, "전체 선택");
+                Ui.Click(form, "찾기");
+                await Ui.JobDone(form);
+                log = Ui.LogText(form);
+            });
+            return (found, log);
+        }
 
         [Fact]
         public void Find_scans_closed_drawings_and_changes_only_the_picked_matches()
         {
             string dir = Ui.Samples("PLAN_A-101.dwg", "ELEV_B-201.dwg", "NOTE_C-301.dwg");
             File.WriteAllText(Path.Combine(dir, "BROKEN.dwg"), "not a drawing");
-            var found = new List<MatchInfo>();
-            Ui.Run(dir, async form =>
-            {
-                Ui.SetRules(form, ("SM355", "SM275"), ("HD22", "HD25"));
-                Ui.Answer = Pick(found, "1C", "3D");
-                Ui.Click(form, "전체 선택");
-                Ui.Click(form, "찾기");
-                await Ui.JobDone(form);
-                Assert.Contains("✗ BROKEN.dwg", Ui.LogText(form));
-            });
+            var (found, log) = FindAndPick(dir, new[] { ("SM355", "SM275"), ("HD22", "HD25") }, "1C", "3D");
+            Assert.Contains("✗ BROKEN.dwg", log);
 
             Assert.Equal(new[]
             {
@@ -63,20 +69,8 @@ namespace DateChanger.Tests
         {
             string dir = Ui.Samples("PLAN_A-101.dwg");
             string plan = Path.Combine(dir, "PLAN_A-101.dwg");
-            dynamic cad = Interaction.CreateObject("ZwCAD.Application");
-            dynamic doc = cad.Documents.Open(plan);
-            foreach (dynamic block in doc.Blocks)
-                foreach (dynamic ent in block)
-                    if (ent.Handle == "1A") ent.TextString = "REV.A 평면도 SM355";
-            var found = new List<MatchInfo>();
-            Ui.Run(dir, async form =>
-            {
-                Ui.SetRules(form, ("SM355", "SM275"), ("REV.A", "REV.B"));
-                Ui.Answer = Pick(found, "1F", "21");
-                Ui.SelectFiles(form, "PLAN_A-101.dwg");
-                Ui.Click(form, "찾기");
-                await Ui.JobDone(form);
-            });
+            dynamic cad = Ui.OpenInCad(plan, "1A", "REV.A 평면도 SM355");
+            var (found, _) = FindAndPick(dir, new[] { ("SM355", "SM275"), ("REV.A", "REV.B") }, "1F", "21");
 
             Assert.All(found, m => Assert.True(m.IsOpenDoc));
             Assert.Contains(found, m => m.Handle == "1A" && m.MatchedRuleOld == "SM355");

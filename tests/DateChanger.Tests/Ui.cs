@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using Microsoft.VisualBasic;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -152,6 +153,17 @@ namespace DateChanger.Tests
 
         public static void Click(Control parent, string text) =>
             parent.Controls.OfType<Button>().Single(b => b.Text == text).PerformClick();
+
+        /// <summary>Opens the drawing in the CAD stand-in, as a user has it open, and changes one
+        /// entity's text there without saving. Gives the application object.</summary>
+        public static dynamic OpenInCad(string path, string handle, string text)
+        {
+            dynamic cad = Interaction.CreateObject("ZwCAD.Application");
+            foreach (dynamic block in cad.Documents.Open(path).Blocks)
+                foreach (dynamic ent in block)
+                    if (ent.Handle == handle) ent.TextString = text;
+            return cad;
+        }
 
         public static void SelectFiles(MainForm form, params string[] names)
         {
