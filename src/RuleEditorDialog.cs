@@ -141,6 +141,7 @@ namespace DateChanger
                 _grid.Rows.Add("SM355", "SM275");
                 _grid.Rows.Add("HD22", "HD25");
                 _grid.Rows.Add("REV.A", "REV.B");
+                _grid.RefreshEdit();
                 UpdateStatus();
             };
 
@@ -259,6 +260,7 @@ namespace DateChanger
                         // whitespace-free paste falls through to default handling.
                         e.Handled = true;
                         e.SuppressKeyPress = true;
+                        _grid.RefreshEdit();
                         UpdateStatus();
                     }
                 }
@@ -346,6 +348,7 @@ namespace DateChanger
                     _grid.Rows.Clear();
                     foreach (var r in rules)
                         _grid.Rows.Add(r.Old, r.New);
+                    _grid.RefreshEdit();
                     UpdateStatus();
                 }
                 catch (Exception ex)

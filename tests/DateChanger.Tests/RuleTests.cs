@@ -23,8 +23,13 @@ namespace DateChanger.Tests
             {
                 Ui.Answer = dlg =>
                 {
-                    Ui.Click(dlg, "예시 삽입");
+                    // As when the dialog opens: the grid has the focus and its first cell is in edit.
                     var grid = Ui.Get<DataGridView>(dlg, "_grid");
+                    grid.Focus();
+                    grid.CurrentCell = grid[0, 0];
+                    grid.BeginEdit(true);
+                    Assert.True(grid.IsCurrentCellInEditMode);
+                    Ui.Click(dlg, "예시 삽입");
                     grid.Rows.Add("# 주석", "X");
                     grid.Rows.Add("", "Y");
                     grid.Rows.Add("앵커", "");
@@ -36,6 +41,22 @@ namespace DateChanger.Tests
                 Assert.Equal(expected, Ui.Get<List<(string, string)>>(form, "_rules"));
                 Assert.Equal(expected, (List<(string, string)>)Ui.Call(form, "GetActiveRules"));
                 Assert.Contains("(4개 규칙 적용)", Ui.Get<Label>(form, "_modeLabel").Text);
+
+                // Two rules copied as two columns, the emptied grid focused by a click on a column
+                // header, and Ctrl+V.
+                Ui.Answer = dlg =>
+                {
+                    Ui.Click(dlg, "모두 지우기");
+                    Clipboard.SetText("SM400\tSM490\r\nHD22\tHD25\r\n");
+                    var grid = Ui.Get<DataGridView>(dlg, "_grid");
+                    grid.Focus();
+                    grid.CurrentCell = null;
+                    Ui.Call(grid, "OnKeyDown", new KeyEventArgs(Keys.Control | Keys.V));
+                    Ui.Click(dlg, "확인");
+                };
+                Ui.Click(form, "다중 텍스트 변경");
+                Assert.Equal(new[] { ("SM400", "SM490"), ("HD22", "HD25") }, Ui.Get<List<(string, string)>>(form, "_rules"));
+
                 var oldBox = Ui.Get<TextBox>(form, "_oldDate");
                 var newBox = Ui.Get<TextBox>(form, "_newDate");
                 Assert.False(oldBox.Enabled);

@@ -151,8 +151,13 @@ namespace DateChanger.Tests
         public static object Call(object o, string method, params object[] args) =>
             (o as Type ?? o.GetType()).GetMethod(method, Members).Invoke(o is Type ? null : o, args);
 
-        public static void Click(Control parent, string text) =>
-            parent.Controls.OfType<Button>().Single(b => b.Text == text).PerformClick();
+        /// <summary>Clicks a button as the mouse does: it takes the focus first.</summary>
+        public static void Click(Control parent, string text)
+        {
+            var button = parent.Controls.OfType<Button>().Single(b => b.Text == text);
+            button.Focus();
+            button.PerformClick();
+        }
 
         /// <summary>Opens the drawing in the CAD stand-in, as a user has it open, and changes one
         /// entity's text there without saving. Gives the application object.</summary>
