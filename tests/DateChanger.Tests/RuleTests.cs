@@ -58,7 +58,6 @@ namespace DateChanger.Tests
                 Assert.Equal(new[] { ("SM400", "SM490"), ("HD22", "HD25") }, Ui.Get<List<(string, string)>>(form, "_rules"));
 
                 var oldBox = Ui.Get<TextBox>(form, "_oldDate");
-                var newBox = Ui.Get<TextBox>(form, "_newDate");
                 Assert.False(oldBox.Enabled);
 
                 Ui.Click(form, "새로고침");
