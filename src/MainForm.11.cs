@@ -95,7 +95,7 @@ namespace DateChanger
                                     // A .bak copy named path + ".bak" is made only once and is not
                                     // overwritten on later runs.
                                     try { string bak = path + ".bak"; if (!File.Exists(bak)) File.Copy(path, bak); } catch { }
-                                    try { zwcadDoc.Save(); } catch { }
+                                    try { zwcadDoc.Save(); } catch (Exception saveEx) { throw new Exception("저장 실패: " + saveEx.Message); }
                                     try { zwcadDoc.Regen(0); } catch { }
                                     // ChangeExtension gives a different name ("x.bak" instead of
                                     // "x.dwg.bak"), so this deletes a backup the save may leave

@@ -119,7 +119,7 @@ namespace DateChanger
                     }
                     catch { }
                     try { docCad.Save(); }
-                    catch (Exception saveEx) { errorMsg = "저장 실패: " + saveEx.Message; }
+                    catch (Exception saveEx) { errorMsg = "저장 실패: " + saveEx.Message; return -1; }
                     try
                     {
                         // ChangeExtension replaces ".dwg" with ".bak", so this is a different file
@@ -131,7 +131,7 @@ namespace DateChanger
                 }
 
                 // Returns the number of changed entities or cells, 0 when nothing matched, and -1
-                // on an open or processing failure.
+                // on an open, save or processing failure.
                 return applied;
             }
             catch (Exception ex)

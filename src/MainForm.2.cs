@@ -112,8 +112,9 @@ namespace DateChanger
                                 // Close(false) discards unsaved edits in the drawing, which the
                                 // restore would overwrite anyway. A failure here only means the
                                 // copy below may hit a locked file.
+                                string closedName = Path.GetFileName((string)doc.FullName);
                                 doc.Close(false);
-                                Log("  · ZWCAD 에서 선(先)닫기: " + Path.GetFileName((string)doc.FullName));
+                                Log("  · ZWCAD 에서 선(先)닫기: " + closedName);
                             }
                             catch { }
                         }

@@ -39,9 +39,9 @@ namespace DateChanger
                 if (File.Exists(bakCleanup)) File.Delete(bakCleanup);
             }
             catch { }
-            // The close does not save again; the document was already saved above, if saving
-            // worked.
-            try { doc.Close(false); } catch { }
+            // Closed only once saved: after a failed save the edits stay open in the CAD program
+            // for a manual save.
+            if (saved) { try { doc.Close(false); } catch { } }
 
             int total = replaced + mtextCount;
             // -1 marks a save failure, which is distinct from 0 for an unchanged drawing.

@@ -169,6 +169,13 @@ namespace DateChanger
                 MainForm._optIgnoreCase = true;
                 chkIgnoreCase.Checked = true;
             }
+            // When first shown the grid selects its first row on its own; the rows go back to the
+            // matches' own flags.
+            Shown += (s, e) =>
+            {
+                foreach (DataGridViewRow row in _grid.Rows)
+                    row.Selected = row.Tag is MatchInfo m && m.Selected;
+            };
         }
 
         private void Populate(string filter)
@@ -212,11 +219,10 @@ namespace DateChanger
                 // The Tag links a row back to its MatchInfo. CommitCheckedBack and the OK handler
                 // depend on it, and they skip any row without one.
                 _grid.Rows[idx].Tag = m;
+                // Set either way: the grid selects the first added row on its own.
+                _grid.Rows[idx].Selected = m.Selected;
                 if (m.Selected)
-                {
-                    _grid.Rows[idx].Selected = true;
                     selectedShown++;
-                }
                 displayed++;
             }
             // Shows displayed count / all candidates / selected count among displayed rows, for

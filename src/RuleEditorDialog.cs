@@ -106,6 +106,9 @@ namespace DateChanger
             _grid.RowsAdded += (s, e) => UpdateStatus();
             _grid.RowsRemoved += (s, e) => UpdateStatus();
             _grid.KeyDown += OnGridKeyDown;
+            // With EditOnEnter the keys of a cell in edit go to its edit box, so Ctrl+V is taken
+            // there too.
+            _grid.EditingControlShowing += (s, e) => { e.Control.KeyDown -= OnGridKeyDown; e.Control.KeyDown += OnGridKeyDown; };
 
             _statusLabel = new Label
             {

@@ -45,18 +45,28 @@ namespace DateChanger.Tests
         [Fact]
         public void Change_saves_a_drawing_open_in_the_CAD_program_in_place()
         {
-            string dir = Ui.Samples("ELEV_B-201.dwg");
+            string dir = Ui.Samples("ELEV_B-201.dwg", "PLAN_A-101.dwg");
             string elev = Path.Combine(dir, "ELEV_B-201.dwg");
+            string plan = Path.Combine(dir, "PLAN_A-101.dwg");
             dynamic cad = Ui.OpenInCad(elev, "3A", "강재 SM355 (수정)");
-            Ui.Run(dir, async form =>
-            {
-                Ui.Get<TextBox>(form, "_oldDate").Text = "SM355";
-                Ui.Get<TextBox>(form, "_newDate").Text = "SM400";
-                Ui.SelectFiles(form, "ELEV_B-201.dwg");
-                Ui.Click(form, "텍스트 바꾸기");
-                await Ui.JobDone(form);
-                Assert.Contains("✓ ELEV_B-201.dwg : 3개 변경", Ui.LogText(form));
-            });
+            Ui.OpenInCad(plan, "1A", "REV.A 평면도 SM355");
+            // Another program holds PLAN open: its save fails.
+            using (new FileStream(plan, FileMode.Open, FileAccess.Read, FileShare.Read))
+                Ui.Run(dir, async form =>
+                {
+                    Ui.Get<TextBox>(form, "_oldDate").Text = "SM355";
+                    Ui.Get<TextBox>(form, "_newDate").Text = "SM400";
+                    Ui.SelectFiles(form, "ELEV_B-201.dwg", "PLAN_A-101.dwg");
+                    Ui.Click(form, "텍스트 바꾸기");
+                    await Ui.JobDone(form);
+                    Assert.Contains("✓ ELEV_B-201.dwg : 3개 변경", Ui.LogText(form));
+                    Assert.Contains("✗ PLAN_A-101.dwg : 저장 실패", Ui.LogText(form));
+                    Assert.Contains("성공: 1개 / 실패: 1개", Ui.LogText(form));
+                });
+            // PLAN's edits stay open in the CAD program, for a save by hand.
+            foreach (dynamic doc in cad.Documents) { doc.Save(); doc.Close(); }
+            Assert.Equal(File.ReadAllText(Ui.Sample("PLAN_A-101.dwg")).Replace("REV.A 평면도", "REV.A 평면도 SM355").Replace("SM355", "SM400"),
+                         File.ReadAllText(plan));
 
             string original = File.ReadAllText(Ui.Sample("ELEV_B-201.dwg"));
             Assert.Equal(original.Replace("강재 SM355", "강재 SM400 (수정)").Replace("sm355", "SM400").Replace("SM355", "SM400"),

@@ -88,6 +88,26 @@ namespace DateChanger.Tests
             Assert.Equal(0, (int)cad.Documents.Count);
         }
 
+        [Fact]
+        public void Find_reports_drawings_it_cannot_save_as_failed_and_keeps_the_open_edits()
+        {
+            string dir = Ui.Samples("PLAN_A-101.dwg", "ELEV_B-201.dwg");
+            string plan = Path.Combine(dir, "PLAN_A-101.dwg"), elev = Path.Combine(dir, "ELEV_B-201.dwg");
+            dynamic cad = Ui.OpenInCad(plan, "1A", "REV.A 평면도");
+            // Another program holds both drawings open: their saves fail.
+            string log;
+            using (new FileStream(plan, FileMode.Open, FileAccess.Read, FileShare.Read))
+            using (new FileStream(elev, FileMode.Open, FileAccess.Read, FileShare.Read))
+                (_, log) = FindAndPick(dir, new[] { ("SM355", "SM275") }, "1C", "3D");
+            // PLAN's edit stays open in the CAD program, for a save by hand.
+            foreach (dynamic doc in cad.Documents) { doc.Save(); doc.Close(); }
+
+            Assert.Equal(File.ReadAllText(Ui.Sample("PLAN_A-101.dwg")).Replace("1200 (SM355)", "1200 (SM275)"), File.ReadAllText(plan));
+            Assert.Contains("✗ PLAN_A-101.dwg : 저장 실패", log);
+            Assert.Contains("✗ ELEV_B-201.dwg : 저장 실패", log);
+            Assert.Contains("성공: 0개 파일 / 실패: 2개", log);
+        }
+
         static void AssertChanged(string dir, string name, string before, string after)
         {
             string original = File.ReadAllText(Ui.Sample(name));
@@ -131,6 +151,18 @@ namespace DateChanger.Tests
                     Assert.Equal(DialogResult.OK, dlg.DialogResult);
                 }
                 Assert.Equal(new[] { false, false, false, true }, new[] { upper, lower, longer, inBlock }.Select(m => m.Selected));
+
+                // Nothing picked: opening, filtering and OK pick nothing either.
+                upper.Selected = inBlock.Selected = false;
+                using (var dlg = new MatchSelectorDialog(new List<MatchInfo> { upper, inBlock }))
+                {
+                    dlg.Show(form);
+                    Application.DoEvents();
+                    Assert.Empty(Ui.Get<DataGridView>(dlg, "_grid").SelectedRows);
+                    Ui.Get<TextBox>(dlg, "_filterBox").Text = "SM355";
+                    Ui.Click(dlg, "선택된 매치만 변경");
+                }
+                Assert.False(upper.Selected || inBlock.Selected);
 
                 // Nothing shown with ignore case off: the selector turns it back on.
                 Ui.Options(false, false);

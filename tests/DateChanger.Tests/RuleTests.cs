@@ -52,10 +52,15 @@ namespace DateChanger.Tests
                     grid.Focus();
                     grid.CurrentCell = null;
                     Ui.Call(grid, "OnKeyDown", new KeyEventArgs(Keys.Control | Keys.V));
+                    // A click on a cell puts it in edit: Ctrl+V reaches the edit box.
+                    Clipboard.SetText("REV.A\tREV.B");
+                    grid.CurrentCell = grid[0, 2];
+                    grid.BeginEdit(true);
+                    Ui.Call(grid.EditingControl, "OnKeyDown", new KeyEventArgs(Keys.Control | Keys.V));
                     Ui.Click(dlg, "확인");
                 };
                 Ui.Click(form, "다중 텍스트 변경");
-                Assert.Equal(new[] { ("SM400", "SM490"), ("HD22", "HD25") }, Ui.Get<List<(string, string)>>(form, "_rules"));
+                Assert.Equal(new[] { ("SM400", "SM490"), ("HD22", "HD25"), ("REV.A", "REV.B") }, Ui.Get<List<(string, string)>>(form, "_rules"));
 
                 var oldBox = Ui.Get<TextBox>(form, "_oldDate");
                 Assert.False(oldBox.Enabled);
