@@ -5,8 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Windows.Forms;
-using IoDxfReader = ACadSharp.IO.DxfReader;
-using IoDxfWriter = ACadSharp.IO.DxfWriter;
 
 namespace DateChanger
 {

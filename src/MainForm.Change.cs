@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using ACadSharp;
 using ACadSharp.IO;
-using ACadSharp.Header;
 using ACadSharp.Entities;
 using ACadSharp.Tables;
 

@@ -12,9 +12,3 @@ namespace ACadSharp
         public BlockRecord PaperSpace { get; internal set; }
     }
 }
-
-namespace ACadSharp.Header
-{
-    // Named only in a using of DateChanger; empty.
-    public class CadHeader { }
-}

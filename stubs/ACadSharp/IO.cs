@@ -68,9 +68,4 @@ namespace ACadSharp.IO
 
         public void Dispose() { }
     }
-
-    // Named only in using aliases of DateChanger; empty.
-    public class DxfReader { }
-
-    public class DxfWriter { }
 }
