@@ -100,7 +100,7 @@ namespace DateChanger
                                     // ChangeExtension gives a different name ("x.bak" instead of
                                     // "x.dwg.bak"), so this deletes a backup the save may leave
                                     // behind, not the copy made above.
-                                    try { string _b = Path.ChangeExtension(path, ".bak"); if (File.Exists(_b)) File.Delete(_b); } catch { }
+                                    try { string saveBak = Path.ChangeExtension(path, ".bak"); if (File.Exists(saveBak)) File.Delete(saveBak); } catch { }
                                     try { zwcadDoc.Close(false); } catch { }
                                 }
                             }
@@ -184,7 +184,7 @@ namespace DateChanger
             _statusLabel.Text = $"선택 변경 완료: {totalApplied}개 텍스트 ({filesProcessed}개 파일" + (filesFailed > 0 ? $", 실패 {filesFailed}" : "") + ")";
             // The whole log box text is appended to a file in the selected folder, written as
             // UTF-8 without a BOM. Any I/O error is ignored so the result dialog still appears.
-            try { string _lp = Path.Combine(_pathBox.Text, "_DwgTextReplacer_log.txt"); StringBuilder _ll = new StringBuilder(); _ll.AppendLine("════════════════════════════════════════════════════════════"); _ll.AppendLine("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "] user: " + Environment.UserName + " (선택 변경)"); _ll.AppendLine(_logBox.Text); _ll.AppendLine(); File.AppendAllText(_lp, _ll.ToString(), new UTF8Encoding(false)); } catch {}
+            try { string logPath = Path.Combine(_pathBox.Text, "_DwgTextReplacer_log.txt"); StringBuilder logText = new StringBuilder(); logText.AppendLine("════════════════════════════════════════════════════════════"); logText.AppendLine("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "] user: " + Environment.UserName + " (선택 변경)"); logText.AppendLine(_logBox.Text); logText.AppendLine(); File.AppendAllText(logPath, logText.ToString(), new UTF8Encoding(false)); } catch {}
             swApply.Stop();
             MessageBox.Show($"선택 변경 완료!\n\n{totalApplied}개 텍스트 변경, {filesProcessed}개 파일 처리.\n소요 시간: {FormatSec(swApply.Elapsed.TotalSeconds)}", "결과", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }

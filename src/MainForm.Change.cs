@@ -92,12 +92,12 @@ namespace DateChanger
             // -> 한 번만 가져와서 딕셔너리(fullpath -> doc COM 객체)로 캐시해두고
             //    파일별 조회는 O(1). ZWCAD.Application 전체 해제(외부 ZW 보호) 방침은 유지.
             var openDocMap = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-            dynamic baz = GetOrLaunchZwcad();
-            if (baz != null)
+            dynamic zwApp = GetOrLaunchZwcad();
+            if (zwApp != null)
             {
                 try
                 {
-                    foreach (dynamic d in (System.Collections.IEnumerable)baz.Documents)
+                    foreach (dynamic d in (System.Collections.IEnumerable)zwApp.Documents)
                     {
                         try
                         {

@@ -42,33 +42,33 @@ namespace DateChanger
                         string layer = null;
                         try { layer = (string)ent.Layer; } catch { }
 
-                        string winType = null, text = null;
+                        string typeTag = null, text = null;
                         if (objName == "AcDbText")
                         {
-                            winType = "Text";
+                            typeTag = "Text";
                             try { text = (string)ent.TextString; } catch { }
                         }
                         else if (objName == "AcDbMText")
                         {
-                            winType = "MText";
+                            typeTag = "MText";
                             try { text = (string)ent.TextString; } catch { }
                         }
                         else if (objName == "AcDbAttributeDefinition")
                         {
-                            winType = "AttrDef";
+                            typeTag = "AttrDef";
                             try { text = (string)ent.TextString; } catch { }
                         }
                         else if (objName == "AcDbMLeader")
                         {
-                            winType = "MLead";
+                            typeTag = "MLead";
                             try { text = (string)ent.TextString; } catch { }
                         }
 
                         // Text-like types share one path. The text may be null if its read failed,
                         // and it is passed as is.
-                        if (winType != null)
+                        if (typeTag != null)
                         {
-                            AddMatchesForText(text, handle, winType, path, fname, blockDisp, layer,
+                            AddMatchesForText(text, handle, typeTag, path, fname, blockDisp, layer,
                                               isOpenDoc, rules, matches);
                             continue;
                         }

@@ -32,24 +32,24 @@ namespace DateChanger
                         try { etName = (string)dEnt.ObjectName; } catch { continue; }
                         if (string.IsNullOrEmpty(etName)) continue;
 
-                        string ownerType = null;
+                        string typeTag = null;
                         string txt = null;
                         switch (etName)
                         {
                             case "AcDbText":
-                                ownerType = "Text";
+                                typeTag = "Text";
                                 try { txt = (string)dEnt.TextString; } catch { }
                                 break;
                             case "AcDbMText":
-                                ownerType = "MText";
+                                typeTag = "MText";
                                 try { txt = (string)dEnt.TextString; } catch { }
                                 break;
                             case "AcDbAttributeDefinition":
-                                ownerType = "AttrDef";
+                                typeTag = "AttrDef";
                                 try { txt = (string)dEnt.TextString; } catch { }
                                 break;
                             case "AcDbMLeader":
-                                ownerType = "MLead";
+                                typeTag = "MLead";
                                 try { txt = (string)dEnt.TextString; } catch { }
                                 break;
                             default:
@@ -58,13 +58,13 @@ namespace DateChanger
                                 // dimension without an override never matches.
                                 if (etName.IndexOf("Dimension", StringComparison.Ordinal) >= 0)
                                 {
-                                    ownerType = "Dim";
+                                    typeTag = "Dim";
                                     try { txt = (string)dEnt.TextOverride; } catch { }
                                 }
                                 break;
                         }
 
-                        if (ownerType != null)
+                        if (typeTag != null)
                         {
                             if (!string.IsNullOrEmpty(txt) && MatchesAnyRule(txt, rules))
                             {
@@ -72,11 +72,11 @@ namespace DateChanger
                                 // all others toward blockCnt, so each match lands in exactly one
                                 // of the two totals.
                                 if (isAnon) msCnt++; else blockCnt++;
-                                BumpType(typeCnt, ownerType);
+                                BumpType(typeCnt, typeTag);
                                 // Only the first five matches overall become samples, no matter
                                 // which element type or block they came from.
                                 if (samples.Count < 5)
-                                    samples.Add($"[{ownerType}] {txt}");
+                                    samples.Add($"[{typeTag}] {txt}");
                             }
                             // Once a text-like type is known, nothing further is checked for this
                             // entity, even when its text is empty or fails to read.

@@ -136,9 +136,8 @@ namespace DateChanger
             }
 
             int msChanged = 0, blockChanged = 0, failed = 0;
-            var blockTypeCnt = new Dictionary<string, int>();
-            Dictionary<string, int> layoutTypeCounts =
-                ReplaceInDocumentBlocks(doc, rules, out msChanged, out blockChanged, out failed, blockTypeCnt);
+            var perRule = new Dictionary<string, int>();
+            ReplaceInDocumentBlocks(doc, rules, out msChanged, out blockChanged, out failed, perRule);
 
             // Nothing to save, so the drawing is closed without saving and no backup is made.
             if (msChanged + blockChanged == 0)
@@ -175,12 +174,11 @@ namespace DateChanger
             try { doc.Close(); } catch { /* ignore */ }
             int total = msChanged + blockChanged;
             string failNote = failed > 0 ? $" ({failed}개 실패)" : "";
-            // The breakdown covers only block-side type counts, largest first; layout counts
-            // returned above are not logged.
-            string blockTypeBreakdown  = string.Join(", ",
-                blockTypeCnt.OrderByDescending(kv => kv.Value).Select(kv => $"{kv.Key}:{kv.Value}"));
+            // The breakdown counts each distinct text change, largest first.
+            string breakdown = string.Join(", ",
+                perRule.OrderByDescending(kv => kv.Value).Select(kv => $"{kv.Key}:{kv.Value}"));
             Log($"  ✓ {fileName} : {total}개 변경{failNote}" +
-                (blockTypeBreakdown.Length > 0  ? $"  [{blockTypeBreakdown}]" : ""));
+                (breakdown.Length > 0  ? $"  [{breakdown}]" : ""));
             return total;
         }
     }

@@ -12,12 +12,12 @@ namespace DateChanger
         private int ProcessLoadedDocument(dynamic doc, string path, List<(string, string)> rules)
         {
             string name = Path.GetFileName(path);
-            int replaced = 0, mtextCount = 0, failed = 0;
+            int msReplaced = 0, blockReplaced = 0, failed = 0;
             Dictionary<string, int> perRule = new Dictionary<string, int>();
-            Dictionary<string, int> typeCounts = ReplaceInDocumentBlocks(doc, rules, out replaced, out mtextCount, out failed, perRule);
+            ReplaceInDocumentBlocks(doc, rules, out msReplaced, out blockReplaced, out failed, perRule);
 
             // A drawing with nothing changed is neither backed up nor saved, and it is left open.
-            if (replaced + mtextCount == 0) { Log($"  · {name} : 변경 없음"); return 0; }
+            if (msReplaced + blockReplaced == 0) { Log($"  · {name} : 변경 없음"); return 0; }
 
             // 원본 백업 (.bak) — 안전망
             try
@@ -43,7 +43,7 @@ namespace DateChanger
             // for a manual save.
             if (saved) { try { doc.Close(false); } catch { } }
 
-            int total = replaced + mtextCount;
+            int total = msReplaced + blockReplaced;
             // -1 marks a save failure, which is distinct from 0 for an unchanged drawing.
             if (!saved)
             {

@@ -13,7 +13,7 @@ namespace DateChanger
 {
     public partial class MainForm : Form
     {
-        TextBox _oldDate, _newDate;
+        TextBox _oldText, _newText;
         Button _changeBtn, _refreshBtn, _ruleBtn, _restoreBtn;
         Label _modeLabel;
         ProgressBar _progressBar;
@@ -102,10 +102,10 @@ namespace DateChanger
         void BuildUI()
         {
             var oldLabel = new Label { Text = "기존 텍스트:", Left = 10, Top = 16, Width = 80, Height = 22 };
-            _oldDate = new TextBox { Left = 90, Top = 13, Width = 180, Height = 22, BackColor = Color.MistyRose, Font = new Font("Consolas", 10f), Text = "" };
+            _oldText = new TextBox { Left = 90, Top = 13, Width = 180, Height = 22, BackColor = Color.MistyRose, Font = new Font("Consolas", 10f), Text = "" };
             var arrowLabel = new Label { Text = "→", Left = 275, Top = 16, Width = 20, Font = new Font(Font, FontStyle.Bold) };
             var newLabel = new Label { Text = "새 텍스트:", Left = 300, Top = 16, Width = 70 };
-            _newDate = new TextBox { Left = 370, Top = 13, Width = 180, Height = 22, BackColor = Color.LightSkyBlue, Font = new Font("Consolas", 10f), Text = "" };
+            _newText = new TextBox { Left = 370, Top = 13, Width = 180, Height = 22, BackColor = Color.LightSkyBlue, Font = new Font("Consolas", 10f), Text = "" };
 
             _ruleBtn = new Button { Text = "다중 텍스트 변경", Left = 555, Top = 11, Width = 130, Height = 28, BackColor = Color.LavenderBlush };
             _ruleBtn.Click += OnRuleEditClick;
@@ -129,8 +129,8 @@ namespace DateChanger
             // re-enables the input boxes because the rule count is now zero.
             _refreshBtn.Click += (s, ev) =>
             {
-                _oldDate.Text = "";
-                _newDate.Text = "";
+                _oldText.Text = "";
+                _newText.Text = "";
                 _rules.Clear();
                 UpdateModeLabel();
                 RefreshFiles();
@@ -239,7 +239,7 @@ namespace DateChanger
 
             Controls.AddRange(new Control[]
             {
-                oldLabel, _oldDate, arrowLabel, newLabel, _newDate, _ruleBtn, findBtn, _changeBtn, _refreshBtn,
+                oldLabel, _oldText, arrowLabel, newLabel, _newText, _ruleBtn, findBtn, _changeBtn, _refreshBtn,
                 pathLabel, _pathBox, _chkIgnoreCase, _chkWholeWord, _folderTree, fileListLabel, selectAllBtn, clearSelBtn,
                 _restoreBtn, filterLabel, _filterBox, _fileList, logLabel, _logBox, _modeLabel, _statusLabel,
                 _progressBar, _progressLabel, helpBox, noticeLabel, expiryLabel
@@ -372,14 +372,14 @@ namespace DateChanger
             {
                 _modeLabel.Text = "모드: 단일 변경 (빨간칸 → 파란칸)";
                 _modeLabel.ForeColor = Color.DarkSlateGray;
-                _oldDate.Enabled = true;
-                _newDate.Enabled = true;
+                _oldText.Enabled = true;
+                _newText.Enabled = true;
                 return;
             }
             _modeLabel.Text = "모드: 다중 규칙 변경 (" + _rules.Count + "개 규칙 적용) — 단일 입력칸 비활성";
             _modeLabel.ForeColor = Color.DarkMagenta;
-            _oldDate.Enabled = false;
-            _newDate.Enabled = false;
+            _oldText.Enabled = false;
+            _newText.Enabled = false;
         }
 
         // 다중 규칙이 있으면 그 복사본, 없으면 단일 입력칸 규칙 (기존 텍스트가 비면 null)
@@ -390,8 +390,8 @@ namespace DateChanger
             if (_rules.Count > 0)
                 return new List<(string, string)>(_rules);
 
-            string oldText = _oldDate.Text;
-            string newText = _newDate.Text;
+            string oldText = _oldText.Text;
+            string newText = _newText.Text;
             // Only an empty old text yields null; an empty new text is allowed and means the
             // matched text is deleted. Whitespace-only old text is kept as a real search string.
             if (string.IsNullOrEmpty(oldText)) return null;

@@ -54,8 +54,8 @@ namespace DateChanger.Tests
             using (new FileStream(plan, FileMode.Open, FileAccess.Read, FileShare.Read))
                 Ui.Run(dir, async form =>
                 {
-                    Ui.Get<TextBox>(form, "_oldDate").Text = "SM355";
-                    Ui.Get<TextBox>(form, "_newDate").Text = "SM400";
+                    Ui.Get<TextBox>(form, "_oldText").Text = "SM355";
+                    Ui.Get<TextBox>(form, "_newText").Text = "SM400";
                     Ui.SelectFiles(form, "ELEV_B-201.dwg", "PLAN_A-101.dwg");
                     Ui.Click(form, "텍스트 바꾸기");
                     await Ui.JobDone(form);

@@ -62,7 +62,7 @@ namespace DateChanger.Tests
                 Ui.Click(form, "다중 텍스트 변경");
                 Assert.Equal(new[] { ("SM400", "SM490"), ("HD22", "HD25"), ("REV.A", "REV.B") }, Ui.Get<List<(string, string)>>(form, "_rules"));
 
-                var oldBox = Ui.Get<TextBox>(form, "_oldDate");
+                var oldBox = Ui.Get<TextBox>(form, "_oldText");
                 Assert.False(oldBox.Enabled);
 
                 Ui.Click(form, "새로고침");
