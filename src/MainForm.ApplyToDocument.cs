@@ -33,9 +33,9 @@ namespace DateChanger
                         string hStr = null;
                         // An entity whose handle or object name cannot be read is skipped rather
                         // than ending the walk.
-                        try { hStr = (string)(ent.Handle); } catch { continue; }
+                        try { hStr = (string)ent.Handle; } catch { continue; }
                         string objName = null;
-                        try { objName = (string)(ent.ObjectName); } catch { continue; }
+                        try { objName = (string)ent.ObjectName; } catch { continue; }
 
                         if (string.IsNullOrEmpty(objName)) continue;
                         if (grouped.TryGetValue(hStr, out var entMatches))
@@ -49,7 +49,7 @@ namespace DateChanger
                         if (objName == "AcDbBlockReference")
                         {
                             bool hasAttrs = false;
-                            try { hasAttrs = (bool)(ent.HasAttributes); } catch { }
+                            try { hasAttrs = (bool)ent.HasAttributes; } catch { }
                             if (hasAttrs)
                             {
                                 dynamic attrsObj = null;
@@ -60,7 +60,7 @@ namespace DateChanger
                                     foreach (var a in attrsObj)
                                     {
                                         string attrHStr = null;
-                                        try { attrHStr = (string)(a.Handle); } catch { continue; }
+                                        try { attrHStr = (string)a.Handle; } catch { continue; }
                                         if (grouped.TryGetValue(attrHStr, out var attrMatches))
                                         {
                                             applied += ApplyMatchesToZwcadEntity(a, "AcDbAttribute", attrMatches);

@@ -28,8 +28,7 @@ namespace DateChanger
             try                                                             // ★ 종료 보장
             {
             // 적용할 규칙 목록 — 메인 한 줄 + 패널 임시 슬롯 + 패널 확정 규칙
-            List<(string OldText, string NewText)> rules;
-            rules = GetActiveRules();
+            List<(string OldText, string NewText)> rules = GetActiveRules();
 
             if (rules == null || rules.Count == 0)
             {
@@ -97,7 +96,7 @@ namespace DateChanger
             {
                 try
                 {
-                    foreach (dynamic d in (System.Collections.IEnumerable)zwApp.Documents)
+                    foreach (dynamic d in zwApp.Documents)
                     {
                         try
                         {
@@ -163,9 +162,8 @@ namespace DateChanger
                         // processedCounter is shared by both phases, so the closed-file progress
                         // continues from where the open-file count ended instead of restarting at
                         // 1.
-                        int counter = Interlocked.Increment(ref processedCounter);
+                        int pc = Interlocked.Increment(ref processedCounter);
                         var fname = Path.GetFileName(fp);
-                        int pc = counter;
                         // Invoke blocks the worker until the UI thread applies the update, so
                         // progress controls are only touched on the thread that owns them.
                         Invoke((Action)(() =>
@@ -267,9 +265,8 @@ namespace DateChanger
                             break;
                         }
 
-                        int counter = Interlocked.Increment(ref processedCounter);
+                        int pc = Interlocked.Increment(ref processedCounter);
                         var fname = Path.GetFileName(filePath);
-                        int pc = counter;
                         Invoke((Action)(() =>
                         {
                             _progressBar.Value = Math.Min(pc, _progressBar.Maximum);

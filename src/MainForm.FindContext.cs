@@ -77,8 +77,7 @@ namespace DateChanger
                                     try { sharedZwcad.SetVariable("CMDDIA", (short)0); } catch { }
                                     try { sharedZwcad.SetVariable("EXPERT", (short)5); } catch { }
                                     try { sharedZwcad.SetVariable("ISAVEBAK", (short)0); } catch { }
-                                    var docs = sharedZwcad.Documents;
-                                    tgt = docs.Open(f);
+                                    tgt = sharedZwcad.Documents.Open(f);
                                     Owner.CollectMatchesFromZwcad(tgt, f, rules, allMatches, isOpenDoc: false);
                                     // The file counts as handled once the CAD application has
                                     // read it; continue skips the unsupported-file log below,

@@ -75,7 +75,6 @@ namespace DateChanger
                 {
                     try
                     {
-                        var _ = app.Documents;
                         var cnt = (int)app.Documents.Count;     // 명시적으로 접근해 자동화 인터페이스 안정화
                         ready = true;
                         break;
