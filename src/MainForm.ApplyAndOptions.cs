@@ -94,7 +94,7 @@ namespace DateChanger
                 {
                     string name = openEx.GetType().Name;
                     // The HRESULT is written as eight hex digits, for example 0x80004005.
-                    string hr = openEx is System.Runtime.InteropServices.COMException ce2 ? (" (HR=0x" + ce2.HResult.ToString("X8") + ")") : "";
+                    string hr = openEx is System.Runtime.InteropServices.COMException comEx ? (" (HR=0x" + comEx.HResult.ToString("X8") + ")") : "";
                     string param = openEx is ArgumentException ae && !string.IsNullOrEmpty(ae.ParamName) ? (" param=" + ae.ParamName) : "";
                     string inner = openEx.InnerException != null ? (" / Inner: " + openEx.InnerException.Message) : "";
                     errorMsg = "Open 실패 [" + name + "]: " + openEx.Message + hr + param + inner;

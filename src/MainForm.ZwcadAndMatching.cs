@@ -264,9 +264,9 @@ namespace DateChanger
                     {
                         // Attribute hits are grouped under the owning group plus the inserted
                         // block's name, or "Insert" when there is no block.
-                        var groupKey2 = groupKey + " ▸ " + (ins.Block?.Name ?? "Insert");
+                        var insertGroupKey = groupKey + " ▸ " + (ins.Block?.Name ?? "Insert");
                         foreach (AttributeEntity attr in ins.Attributes)
-                            TryCollectAcad(attr, path, fname, groupKey2, rules, matches);
+                            TryCollectAcad(attr, path, fname, insertGroupKey, rules, matches);
                     }
                 }
             }
